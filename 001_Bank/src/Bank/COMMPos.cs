@@ -63,7 +63,7 @@ namespace Bank
             string strPayIn = aJson.Serialize(payIn);
             string strPayOut = "";
 
-            StringBuilder outParam = new StringBuilder();
+            StringBuilder outParam = new StringBuilder(1024);
 
             try
             {

@@ -30,6 +30,7 @@ namespace Printer
 
             for (int k = 1; k <= flotSum; k++)
             {
+                barcodeText = ""; qrCodeValues = ""; isQrCodeExt = false; //每张标签重新读取条码
                 //打印机连接
                 this.ConnectPrinter();
                 this.LabelSetup(Convert.ToInt32(pageWidth), Convert.ToInt32(pageHeight));
