@@ -187,32 +187,17 @@ namespace Tests
             Assert.Equal("25", r.RESP);
         }
 
-        [Fact]
-        public void EmptySnIsRefusedBeforeAnyExchange()
+        [Theory]
+        [InlineData("", true, "99", "SN NO CONFIGURATE")]
+        [InlineData("OTHER", true, "T6", "SN ERROR")]
+        [InlineData(SN, false, "T5", "COM TEST TIMEOUT")]
+        public void SaleFailsBeforeTheKeyExchange(string sn, bool listening, string resp, string status)
         {
-            Terminal.Configure("", port);
+            Terminal.Configure(sn, listening ? port : Terminal.FreePort());
             var r = new ECR_RESPONSE();
             api.Sale("VISA", "ECR1", 1, 0, ref r);
-            Assert.Equal("99", r.RESP);
-        }
-
-        [Fact]
-        public void SnThatTheTerminalRejects()
-        {
-            Terminal.Configure("OTHER", port);
-            var r = new ECR_RESPONSE();
-            api.Sale("VISA", "ECR1", 1, 0, ref r);
-            Assert.Equal("T6", r.RESP);
-            Assert.Equal("SN ERROR", r.STATUS);
-        }
-
-        [Fact]
-        public void NoTerminalListening()
-        {
-            Terminal.Configure(SN, Terminal.FreePort());
-            var r = new ECR_RESPONSE();
-            api.Sale("VISA", "ECR1", 1, 0, ref r);
-            Assert.Equal("T5", r.RESP);
+            Assert.Equal(resp, r.RESP);
+            Assert.Equal(status, r.STATUS);
         }
     }
 }
