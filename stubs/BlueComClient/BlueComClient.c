@@ -1,14 +1,9 @@
-/* 替身：交通银行刷卡终端客户端 BlueComClient.dll（APOSBankTrans），不连接真实终端，按请求在本进程内记账应答。 */
+/* 替身：交通银行刷卡终端客户端 BlueComClient.dll（APOSBankTrans），不连接真实终端，按请求记账应答；
+   发出的凭证号记在系统临时目录（TMPDIR，否则 /tmp）的流水文件中，每行一笔，收银程序重启后仍可撤销。 */
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
 #include <time.h>
-
-#define MAX_TRACES 1024
-
-static int lastTrace = 0;
-static int issued[MAX_TRACES];
-static int issuedCount = 0;
 
 /* 从 JSON 中读取 "name":"value" 的字符串值 */
 static void field(const char *json, const char *name, char *out, size_t size)
@@ -28,13 +23,34 @@ static void field(const char *json, const char *name, char *out, size_t size)
     out[n] = '\0';
 }
 
-static int wasIssued(int trace)
+static FILE *openJournal(const char *mode)
 {
-    int i;
-    for (i = 0; i < issuedCount; i++)
-        if (issued[i] == trace)
-            return 1;
-    return 0;
+    char path[512];
+    const char *dir = getenv("TMPDIR");
+
+    snprintf(path, sizeof(path), "%s/BlueComClient.journal", dir != NULL && dir[0] != '\0' ? dir : "/tmp");
+    return fopen(path, mode);
+}
+
+/* 读流水：返回最后一笔凭证号，wanted 在其中时 *found 置 1 */
+static int readJournal(const char *wanted, int *found)
+{
+    char line[32];
+    int last = 0;
+    FILE *f = openJournal("r");
+
+    *found = 0;
+    if (f == NULL)
+        return 0;
+    while (fgets(line, sizeof(line), f) != NULL)
+    {
+        line[strcspn(line, "\r\n")] = '\0';
+        last = atoi(line);
+        if (strcmp(line, wanted) == 0)
+            *found = 1;
+    }
+    fclose(f);
+    return last;
 }
 
 static int refuse(char *output, const char *code, const char *reason)
@@ -46,11 +62,20 @@ static int refuse(char *output, const char *code, const char *reason)
 int APOSBankTrans(const char *input, char *output)
 {
     char transId[8], amount[16], oldTrace[16];
-    int trace;
+    char *wanted = oldTrace;
+    size_t n;
+    int trace, found;
+    FILE *f;
 
     field(input, "transId", transId, sizeof(transId));
     field(input, "amount", amount, sizeof(amount));
     field(input, "oldTrace", oldTrace, sizeof(oldTrace));
+    while (*wanted == ' ')
+        wanted++;
+    n = strlen(wanted);
+    while (n > 0 && wanted[n - 1] == ' ')
+        wanted[--n] = '\0';
+    trace = readJournal(wanted, &found) + 1;
 
     if (strcmp(transId, "00") == 0)
     {
@@ -59,7 +84,7 @@ int APOSBankTrans(const char *input, char *output)
     }
     else if (strcmp(transId, "01") == 0)
     {
-        if (!wasIssued(atoi(oldTrace)))
+        if (!found)
             return refuse(output, "25", "原交易不存在");
     }
     else
@@ -67,9 +92,12 @@ int APOSBankTrans(const char *input, char *output)
         return refuse(output, "40", "交易类型不支持");
     }
 
-    trace = ++lastTrace;
-    if (issuedCount < MAX_TRACES)
-        issued[issuedCount++] = trace;
+    f = openJournal("a");
+    if (f != NULL)
+    {
+        fprintf(f, "%06d\n", trace);
+        fclose(f);
+    }
 
     sprintf(output,
             "{\"resultCode\":\"00\",\"reason\":\"交易成功\",\"amount\":\"%s\",\"cardNo\":\"622262******%04d\","
