@@ -41,6 +41,7 @@ namespace Tests
         [Theory]
         [InlineData("{\"Money\":\"0\",\"TransType\":\"00\",\"storeCode\":\"1001\",\"operatorCode\":\"01\"}", 888)]
         [InlineData("{\"Money\":\"1\"}", 777)]
+        [InlineData("{\"Money\":\"12.34}", 777)]
         public void RefusedPaymentsGiveTheirCode(string body, int code)
         {
             Assert.Equal(code, (int)Pay(body)["code"]);

@@ -1,10 +1,15 @@
 using EFT_Payment;
+using log4net;
+using log4net.Appender;
+using log4net.Config;
+using Newtonsoft.Json.Linq;
 using PaymentAPI;
 using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using System.Xml;
 using Xunit;
 
@@ -128,6 +133,14 @@ namespace Tests
             Assert.Equal("80", completion.AMT);
             Assert.Equal(preAuth.APPCODE, completion.ORIGINALAUTHCODE);
 
+            var log = new MemoryAppender();
+            BasicConfigurator.Configure(log);
+            var withCard = new ECR_RESPONSE();
+            api.PreAuthComple("MASTER", "ECR2", 20, preAuth.APPCODE, "1211", "5412750123456789", "2612", ref withCard);
+            LogManager.ResetConfiguration();
+            Approved(withCard, "PREAUTHCOMPLE");
+            Assert.DoesNotContain(log.GetEvents(), e => e.RenderedMessage.Contains("5412750123456789") || e.RenderedMessage.Contains("\"2612\""));
+
             var preAuthVoid = new ECR_RESPONSE();
             api.PreAuthVoid("MASTER", "ECR3", 100, preAuth.APPCODE, "1211", ref preAuthVoid);
             Approved(preAuthVoid, "PREAUTHVOID");
@@ -179,6 +192,48 @@ namespace Tests
             Assert.Equal("0", next.SALECNT);
         }
 
+        /// <summary>
+        /// 终端的应答分两段到达：经一个转发程序，先到前 10 个字节，稍后到其余
+        /// </summary>
+        [Fact]
+        public void SaleWhenRepliesArriveInTwoParts()
+        {
+            var relay = new TcpListener(IPAddress.Loopback, 0);
+            relay.Start();
+            Terminal.Configure(SN, ((IPEndPoint)relay.LocalEndpoint).Port);
+            new Thread(() =>
+            {
+                for (int i = 0; i < 2; i++) //GETKEY 与 SALE
+                {
+                    using (TcpClient client = relay.AcceptTcpClient(), device = new TcpClient("127.0.0.1", port))
+                    {
+                        var buffer = new byte[10240];
+                        device.GetStream().Write(buffer, 0, client.GetStream().Read(buffer, 0, buffer.Length));
+                        var reply = new MemoryStream();
+                        device.GetStream().CopyTo(reply);
+                        client.GetStream().Write(reply.ToArray(), 0, 10);
+                        Thread.Sleep(200);
+                        client.GetStream().Write(reply.ToArray(), 10, (int)reply.Length - 10);
+                    }
+                }
+            }) { IsBackground = true }.Start();
+
+            var sale = new ECR_RESPONSE();
+            api.Sale("VISA", "ECR1", 12.34, 0, ref sale);
+            Approved(sale, "SALE");
+        }
+
+        [Fact]
+        public void ExampleSaleUnderACommaLocale()
+        {
+            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Example.exe") + "\" eft sale VISA ECR1 12.34") { UseShellExecute = false, RedirectStandardOutput = true };
+            start.EnvironmentVariables["LC_ALL"] = "de_DE.UTF-8";
+            using (Process example = Process.Start(start))
+            {
+                Assert.Equal("12.34", (string)JObject.Parse(example.StandardOutput.ReadToEnd())["AMT"]);
+            }
+        }
+
         [Fact]
         public void VoidOfAnUnknownTraceIsRefused()
         {
@@ -198,6 +253,18 @@ namespace Tests
             api.Sale("VISA", "ECR1", 1, 0, ref r);
             Assert.Equal(resp, r.RESP);
             Assert.Equal(status, r.STATUS);
+        }
+
+        [Fact]
+        public void KeyExchangeUsesTheConfiguredTransportKey()
+        {
+            var doc = new XmlDocument();
+            doc.Load("PaymentAPI.dll.config");
+            doc.SelectSingleNode("Configure/TEK").InnerText = "2222222222222222";
+            doc.Save("PaymentAPI.dll.config");
+            var r = new ECR_RESPONSE();
+            api.Sale("VISA", "ECR1", 1, 0, ref r);
+            Assert.Equal("T5", r.RESP);
         }
     }
 }

@@ -36,7 +36,7 @@ namespace Tests
         {
             string pear = "{\"fontSize\":\"8\",\"top\":0.2,\"left\":0.5,\"printtype\":\"text\"}Pear";
             string qrCode = "{\"fontSize\":\"10\",\"top\":0.5,\"left\":1.2,\"printtype\":\"qrbarcode\"}$https://shop/p?id=1";
-            string message = Apple + "@" + Barcode + "#" + pear + "@" + qrCode + "#" + Apple;
+            string message = Apple + "@" + Barcode + "#" + pear + "@" + qrCode + "#" + Apple + "#" + Barcode + "@" + pear;
 
             string[] commands = Commands(() => new Print().PrintGodexPriceTag(new object[] { "Godex", message, "400", "300" }).Wait());
 
@@ -49,6 +49,10 @@ namespace Tests
                 "Start",
                 "PrintText x=80 y=20 height=24 font=Arial text=Pear",
                 "PrintQRCode x=150 y=50 encoding=936 data=https://shop/p?id=1",
+                "End",
+                "Start",
+                "PrintText x=80 y=20 height=24 font=Arial text=Pear",
+                "PrintBarCode EAN128 x=70 y=60 data=6901234567892",
                 "End"
             }, commands);
         }

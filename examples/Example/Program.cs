@@ -20,7 +20,7 @@ namespace Example
                     break;
                 case "eft": //eft sale <payment_type> <ecr_ref> <amount>
                     var response = new PaymentAPI.ECR_RESPONSE();
-                    new EFT_Payment.Payment_API().Sale(args[2], args[3], double.Parse(args[4]), 0, ref response);
+                    new EFT_Payment.Payment_API().Sale(args[2], args[3], double.Parse(args[4], System.Globalization.CultureInfo.InvariantCulture), 0, ref response);
                     Console.WriteLine(Newtonsoft.Json.JsonConvert.SerializeObject(response, new Newtonsoft.Json.JsonSerializerSettings { NullValueHandling = Newtonsoft.Json.NullValueHandling.Ignore }));
                     break;
             }

@@ -65,7 +65,7 @@ namespace Bank
                     else
                     {
 
-                        outInfo = "{\"code\":888,\"message\":\"" + posInfo.Message.ToString() + "\"}";
+                        outInfo = "{\"code\":888,\"message\":" + JsonConvert.ToString(posInfo.Message.ToString()) + "}";
                     }
 
                 }
@@ -76,7 +76,7 @@ namespace Bank
             }
             catch (Exception ex)
             {
-                outInfo = "{\"code\":777,\"message\":\"" + ex.Message + "\"}";
+                outInfo = "{\"code\":777,\"message\":" + JsonConvert.ToString(ex.Message) + "}";
 
                 Logger.WriteLine(ex.ToString());
 

@@ -33,124 +33,130 @@ namespace Printer
                 barcodeText = ""; qrCodeValues = ""; isQrCodeExt = false; //每张标签重新读取条码
                 //打印机连接
                 this.ConnectPrinter();
-                this.LabelSetup(Convert.ToInt32(pageWidth), Convert.ToInt32(pageHeight));
-                //打印机开始
-                this.Printer.Command.Start();
-                var arr = message.Split('@'); //每一个标签@分割 标签与标签文本格式不能混合使用
-
-                foreach (var item in arr)
+                try
                 {
-                    var fontsize = 0;
-                    var top = 0;
-                    var left = 0;
-                    var printType = "";        ////如 "printtype":"barcode"  printtype     barcode  fQuantity
-                    var text = "";
-                    var column = "";
+                    this.LabelSetup(Convert.ToInt32(pageWidth), Convert.ToInt32(pageHeight));
+                    //打印机开始
+                    this.Printer.Command.Start();
+                    var arr = message.Split('@'); //每一个标签@分割 标签与标签文本格式不能混合使用
 
-                    if (item.Contains("{") && item.Length > 0)
+                    foreach (var item in arr)
                     {
-                        var itemArray = item.Split('{');
-                        foreach (var itemArray1 in itemArray)
+                        var fontsize = 0;
+                        var top = 0;
+                        var left = 0;
+                        var printType = "";        ////如 "printtype":"barcode"  printtype     barcode  fQuantity
+                        var text = "";
+                        var column = "";
+
+                        if (item.Contains("{") && item.Length > 0)
                         {
-                            if (!(itemArray1 == "") && itemArray1.Length > 0)
+                            var itemArray = item.Split('{');
+                            foreach (var itemArray1 in itemArray)
                             {
-                                var s = itemArray1.Trim();
-                                var text1 = s.Substring(s.IndexOf("}") + 1);
-                                var itemArray1Array = itemArray1.Split(',');
-                                foreach (var itemArray2 in itemArray1Array)
+                                if (!(itemArray1 == "") && itemArray1.Length > 0)
                                 {
-                                    if (itemArray2.Contains("fontSize"))
+                                    var s = itemArray1.Trim();
+                                    var text1 = s.Substring(s.IndexOf("}") + 1);
+                                    var itemArray1Array = itemArray1.Split(',');
+                                    foreach (var itemArray2 in itemArray1Array)
                                     {
-                                        //字体大小
-                                        fontsize = Convert.ToInt32(double.Parse(itemArray2.Substring(itemArray2.IndexOf(":") + 2, itemArray2.Length - 1 - (itemArray2.IndexOf(":") + 2)))); ;
-                                    }
-                                    else if (itemArray2.Contains("top"))
-                                    {
-                                        top = Convert.ToInt32(double.Parse(itemArray2.Substring(itemArray2.IndexOf(":") + 1)) * 100);
-                                    }
-                                    else if (itemArray2.Contains("left"))
-                                    {
-                                        left = Convert.ToInt32(double.Parse(itemArray2.Substring(itemArray2.IndexOf(":") + 1)) * 100) + 30;
-                                    }
-                                    else if (itemArray2.Contains("printtype"))
-                                    {
-                                        printType = itemArray2.Substring(itemArray2.IndexOf(":") + 2, (itemArray2.IndexOf("}") - 1) - itemArray2.IndexOf(":") - 2);
-
-                                        if (printType.Equals("barcode"))
+                                        if (itemArray2.Contains("fontSize"))
                                         {
-                                            //条形码处理
-                                            if (text1.Contains("$"))
-                                            {
-                                                barcodeText = text1.Substring(text1.IndexOf("$") + 1);
-                                            }
-                                            else
-                                            {
-                                                barcodeText = text1;
-                                            }
-
-                                            barcodetop = top;
-                                            barcodeleft = left;
+                                            //字体大小
+                                            fontsize = Convert.ToInt32(double.Parse(itemArray2.Substring(itemArray2.IndexOf(":") + 2, itemArray2.Length - 1 - (itemArray2.IndexOf(":") + 2)))); ;
                                         }
-                                        else if (printType.Equals("qrbarcode"))
+                                        else if (itemArray2.Contains("top"))
                                         {
-                                            //二维码
-                                            isQrCodeExt = true;
-                                            if (text1.Contains("$"))
+                                            top = Convert.ToInt32(double.Parse(itemArray2.Substring(itemArray2.IndexOf(":") + 1)) * 100);
+                                        }
+                                        else if (itemArray2.Contains("left"))
+                                        {
+                                            left = Convert.ToInt32(double.Parse(itemArray2.Substring(itemArray2.IndexOf(":") + 1)) * 100) + 30;
+                                        }
+                                        else if (itemArray2.Contains("printtype"))
+                                        {
+                                            printType = itemArray2.Substring(itemArray2.IndexOf(":") + 2, (itemArray2.IndexOf("}") - 1) - itemArray2.IndexOf(":") - 2);
+
+                                            if (printType.Equals("barcode"))
                                             {
-                                                qrCodeValues = text1.Substring(text1.IndexOf("$") + 1);
+                                                //条形码处理
+                                                if (text1.Contains("$"))
+                                                {
+                                                    barcodeText = text1.Substring(text1.IndexOf("$") + 1);
+                                                }
+                                                else
+                                                {
+                                                    barcodeText = text1;
+                                                }
+
+                                                barcodetop = top;
+                                                barcodeleft = left;
                                             }
-                                            else
+                                            else if (printType.Equals("qrbarcode"))
                                             {
-                                                qrCodeValues = text1;
+                                                //二维码
+                                                isQrCodeExt = true;
+                                                if (text1.Contains("$"))
+                                                {
+                                                    qrCodeValues = text1.Substring(text1.IndexOf("$") + 1);
+                                                }
+                                                else
+                                                {
+                                                    qrCodeValues = text1;
+                                                }
+
+                                                qrcodetop = top;
+                                                qrcodeleft = left;
                                             }
 
-                                            qrcodetop = top;
-                                            qrcodeleft = left;
+                                        }
+                                        else if (itemArray2.Contains("column") && itemArray2.Contains("fQuantity"))
+                                        {
+                                            column = "fQuantity";
                                         }
 
                                     }
-                                    else if (itemArray2.Contains("column") && itemArray2.Contains("fQuantity"))
-                                    {
-                                        column = "fQuantity";
-                                    }
-
-                                }
-                                //打印文本
-                                if (barcodeText == "" && qrCodeValues == "" && fontsize != 0)
-                                {
                                     //打印文本
-                                    if (column == "fQuantity")
+                                    if (printType != "barcode" && printType != "qrbarcode" && fontsize != 0)
                                     {
-                                        this.Printer.Command.PrintText(left, top, fontsize * 3, "Arial", k + "/" + text1);
-                                    }
-                                    else
-                                    {
-                                        this.Printer.Command.PrintText(left, top, fontsize * 3, "Arial", text1);
+                                        //打印文本
+                                        if (column == "fQuantity")
+                                        {
+                                            this.Printer.Command.PrintText(left, top, fontsize * 3, "Arial", k + "/" + text1);
+                                        }
+                                        else
+                                        {
+                                            this.Printer.Command.PrintText(left, top, fontsize * 3, "Arial", text1);
+                                        }
                                     }
                                 }
                             }
                         }
                     }
-                }
 
-                //打印条形码
-                if (barcodeText != "")
+                    //打印条形码
+                    if (barcodeText != "")
+                    {
+                        barcodeleft = barcodeleft + 30;
+                        this.Printer.Command.PrintBarCode(BarCodeType.EAN128, barcodeleft, barcodetop, barcodeText);
+                    }
+
+                    //打印二维码
+                    if (isQrCodeExt && qrCodeValues.Length > 0)
+                    {
+                        Encoding coder = System.Text.Encoding.GetEncoding(936);
+                        this.Printer.Command.PrintQRCode(qrcodeleft, qrcodetop, qrCodeValues, coder);
+                    }
+
+                    //打印机结束
+                    this.Printer.Command.End();
+                }
+                finally
                 {
-                    barcodeleft = barcodeleft + 30;
-                    this.Printer.Command.PrintBarCode(BarCodeType.EAN128, barcodeleft, barcodetop, barcodeText);
+                    //打印机关闭
+                    this.DisconnectPrinter();
                 }
-
-                //打印二维码
-                if (isQrCodeExt && qrCodeValues.Length > 0)
-                {
-                    Encoding coder = System.Text.Encoding.GetEncoding(936);
-                    this.Printer.Command.PrintQRCode(qrcodeleft, qrcodetop, qrCodeValues, coder);
-                }
-
-                //打印机结束
-                this.Printer.Command.End();
-                //打印机关闭
-                this.DisconnectPrinter();
             }
             return true;
         }

@@ -2,6 +2,7 @@ using log4net;
 using Newtonsoft.Json.Linq;
 using PaymentAPI;
 using System;
+using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -21,7 +22,7 @@ namespace EFT_Payment
     {
         // 定义同步对象  
         private readonly object balanceLock = new object();
-        string tekkey = "1111111111111111";
+        string tekkey = "";
         string SN = "";
         /// <summary>
         /// 日志
@@ -146,6 +147,7 @@ namespace EFT_Payment
 
                 node = doc.SelectSingleNode("Configure");
                 SN = node.SelectSingleNode("SN").InnerText;
+                tekkey = node.SelectSingleNode("TEK").InnerText;
 
 
                 _log.Info("波特率为" + bps);
@@ -224,7 +226,7 @@ namespace EFT_Payment
 
                 //Format the request
                 string sendraw = "";
-                sendraw = string.Format("{{\"AMT\":{0},\"ECRREF\":\"{1}\",\"CMD\":\"SALE\",\"TYPE\":\"{2}\",\"TIPAMT\":{3}}}", amount, ecr_ref, payment_type, tipAmount);
+                sendraw = string.Format(CultureInfo.InvariantCulture, "{{\"AMT\":{0},\"ECRREF\":\"{1}\",\"CMD\":\"SALE\",\"TYPE\":\"{2}\",\"TIPAMT\":{3}}}", amount, ecr_ref, payment_type, tipAmount);
                 string MD5String = Tool.GetMD5(sendraw);
                 string send = "@" + MD5String + sendraw;
                 _log.Info("写入数据(加密前)为" + send);
@@ -262,8 +264,8 @@ namespace EFT_Payment
                         clientSocket.Send(msg);
 
                         // 接收数据
-                        m_RecvOffset = clientSocket.Receive(m_ReceiveBuffer, m_ReceiveBuffer.Length, 0);
-                        if (m_RecvOffset >= 0)
+                        m_RecvOffset = ReceiveAll(clientSocket, 0);
+                        if (m_RecvOffset > 0)
                         {
                             iFlag = 1;
                         }
@@ -273,7 +275,10 @@ namespace EFT_Payment
                         if (clientSocket != null)
                         {
                             //关闭创建的Socket连接
-                            clientSocket.Shutdown(SocketShutdown.Both);
+                            if (clientSocket.Connected)
+                            {
+                                clientSocket.Shutdown(SocketShutdown.Both);
+                            }
                             clientSocket.Close();
                         }
                     }
@@ -295,7 +300,7 @@ namespace EFT_Payment
                 {
                     strTrans = new StringBuilder(3 * 1024);
                     strHeader = new StringBuilder(5);
-                    strBuffer = new StringBuilder(3 * 1024);
+                    strBuffer = new StringBuilder(10 * 1024);
 
                     strTrans = new StringBuilder(send);
                     var ret = SendBuf(strTrans, send.Length, 5);
@@ -343,6 +348,7 @@ namespace EFT_Payment
             {
                 _log.Error("SALE错误", ex);
                 System.Console.WriteLine(ex);
+                result.STATUS = "TRANS ERROR";
                 if (this.type == 2)
                 {
                     CloseSerial();
@@ -387,6 +393,28 @@ namespace EFT_Payment
             //接收完成
             _log.Info("报文长度 " + m_RecvOffset + ", 内容:" + Encoding.Default.GetString(m_ReceiveBuffer, 0, m_RecvOffset));
             iFlag = 1;
+        }
+
+        /// <summary>
+        /// socket接收：应答可能分几段到达，收齐iLen个字节（iLen为0时按报文前4位长度）或对方关闭为止
+        /// </summary>
+        /// <param name="clientSocket"></param>
+        /// <param name="iLen">应答长度</param>
+        /// <returns>收到的字节数</returns>
+        private int ReceiveAll(Socket clientSocket, int iLen)
+        {
+            int offset = 0;
+            int ret;
+            do
+            {
+                ret = clientSocket.Receive(m_ReceiveBuffer, offset, m_ReceiveBuffer.Length - offset, 0);
+                offset += ret;
+                if (iLen == 0 && offset >= 4)
+                {
+                    iLen = int.Parse(Encoding.ASCII.GetString(m_ReceiveBuffer, 0, 4)) + 4;
+                }
+            } while (ret > 0 && (iLen == 0 || offset < iLen));
+            return offset;
         }
 
         /// <summary>
@@ -477,8 +505,8 @@ namespace EFT_Payment
                         clientSocket.Send(msg);
 
                         // 接收数据
-                        m_RecvOffset = clientSocket.Receive(m_ReceiveBuffer, m_ReceiveBuffer.Length, 0);
-                        if (m_RecvOffset >= 0)
+                        m_RecvOffset = ReceiveAll(clientSocket, 0);
+                        if (m_RecvOffset > 0)
                         {
                             iFlag = 1;
                         }
@@ -488,7 +516,10 @@ namespace EFT_Payment
                         if (clientSocket != null)
                         {
                             //关闭创建的Socket连接
-                            clientSocket.Shutdown(SocketShutdown.Both);
+                            if (clientSocket.Connected)
+                            {
+                                clientSocket.Shutdown(SocketShutdown.Both);
+                            }
                             clientSocket.Close();
                         }
                     }
@@ -510,7 +541,7 @@ namespace EFT_Payment
                 {
                     StringBuilder strTrans = new StringBuilder(3 * 1024);
                     StringBuilder strHeader = new StringBuilder(5);
-                    StringBuilder strBuffer = new StringBuilder(3 * 1024);
+                    StringBuilder strBuffer = new StringBuilder(10 * 1024);
 
                     strTrans = new StringBuilder(send);
                     var ret = SendBuf(strTrans, send.Length, 5);
@@ -559,6 +590,7 @@ namespace EFT_Payment
             {
                 _log.Error("Void错误", ex);
                 System.Console.WriteLine(ex);
+                result.STATUS = "TRANS ERROR";
                 CloseSerial();
             }
         }
@@ -651,8 +683,8 @@ namespace EFT_Payment
                         clientSocket.Send(msg);
 
                         // 接收数据
-                        m_RecvOffset = clientSocket.Receive(m_ReceiveBuffer, m_ReceiveBuffer.Length, 0);
-                        if (m_RecvOffset >= 0)
+                        m_RecvOffset = ReceiveAll(clientSocket, 0);
+                        if (m_RecvOffset > 0)
                         {
                             iFlag = 1;
                         }
@@ -662,7 +694,10 @@ namespace EFT_Payment
                         if (clientSocket != null)
                         {
                             //关闭创建的Socket连接
-                            clientSocket.Shutdown(SocketShutdown.Both);
+                            if (clientSocket.Connected)
+                            {
+                                clientSocket.Shutdown(SocketShutdown.Both);
+                            }
                             clientSocket.Close();
                         }
                     }
@@ -684,7 +719,7 @@ namespace EFT_Payment
                 {
                     StringBuilder strTrans = new StringBuilder(3 * 1024);
                     StringBuilder strHeader = new StringBuilder(5);
-                    StringBuilder strBuffer = new StringBuilder(3 * 1024);
+                    StringBuilder strBuffer = new StringBuilder(10 * 1024);
 
                     strTrans = new StringBuilder(send);
                     var ret = SendBuf(strTrans, send.Length, 5);
@@ -732,6 +767,7 @@ namespace EFT_Payment
             {
                 _log.Error("Settlement 错误", ex);
                 System.Console.WriteLine(ex);
+                result.STATUS = "TRANS ERROR";
                 CloseSerial();
             }
         }
@@ -781,8 +817,8 @@ namespace EFT_Payment
                         clientSocket.Send(msg);
 
                         // 接收数据
-                        m_RecvOffset = clientSocket.Receive(m_ReceiveBuffer, m_ReceiveBuffer.Length, 0);
-                        if (m_RecvOffset >= 0)
+                        m_RecvOffset = ReceiveAll(clientSocket, 90);
+                        if (m_RecvOffset > 0)
                         {
                             iFlag = 1;
                         }
@@ -792,7 +828,10 @@ namespace EFT_Payment
                         if (clientSocket != null)
                         {
                             //关闭创建的Socket连接
-                            clientSocket.Shutdown(SocketShutdown.Both);
+                            if (clientSocket.Connected)
+                            {
+                                clientSocket.Shutdown(SocketShutdown.Both);
+                            }
                             clientSocket.Close();
                         }
                     }
@@ -976,8 +1015,8 @@ namespace EFT_Payment
                         clientSocket.Send(msg);
 
                         // 接收数据
-                        m_RecvOffset = clientSocket.Receive(m_ReceiveBuffer, m_ReceiveBuffer.Length, 0);
-                        if (m_RecvOffset >= 0)
+                        m_RecvOffset = ReceiveAll(clientSocket, 0);
+                        if (m_RecvOffset > 0)
                         {
                             iFlag = 1;
                         }
@@ -986,7 +1025,10 @@ namespace EFT_Payment
                     {     //关闭socket
                         if (clientSocket != null)
                         {
-                            clientSocket.Shutdown(SocketShutdown.Both);
+                            if (clientSocket.Connected)
+                            {
+                                clientSocket.Shutdown(SocketShutdown.Both);
+                            }
                             clientSocket.Close();
                         }
                     }
@@ -1009,7 +1051,7 @@ namespace EFT_Payment
                 {
                     StringBuilder strTrans = new StringBuilder(3 * 1024);
                     StringBuilder strHeader = new StringBuilder(5);
-                    StringBuilder strBuffer = new StringBuilder(3 * 1024);
+                    StringBuilder strBuffer = new StringBuilder(10 * 1024);
 
                     strTrans = new StringBuilder(send);
                     var ret = SendBuf(strTrans, send.Length, 5);
@@ -1059,6 +1101,7 @@ namespace EFT_Payment
             {
                 _log.Error("Retrieval错误", ex);
                 System.Console.WriteLine(ex);
+                result.STATUS = "TRANS ERROR";
                 CloseSerial();
             }
         }
@@ -1149,8 +1192,8 @@ namespace EFT_Payment
                         clientSocket.Send(msg);
 
                         // 接收数据
-                        m_RecvOffset = clientSocket.Receive(m_ReceiveBuffer, m_ReceiveBuffer.Length, 0);
-                        if (m_RecvOffset >= 0)
+                        m_RecvOffset = ReceiveAll(clientSocket, 0);
+                        if (m_RecvOffset > 0)
                         {
                             iFlag = 1;
                         }
@@ -1160,7 +1203,10 @@ namespace EFT_Payment
                         if (clientSocket != null)
                         {
                             //关闭创建的Socket连接
-                            clientSocket.Shutdown(SocketShutdown.Both);
+                            if (clientSocket.Connected)
+                            {
+                                clientSocket.Shutdown(SocketShutdown.Both);
+                            }
                             clientSocket.Close();
                         }
                     }
@@ -1182,7 +1228,7 @@ namespace EFT_Payment
                 {
                     StringBuilder strTrans = new StringBuilder(3 * 1024);
                     StringBuilder strHeader = new StringBuilder(5);
-                    StringBuilder strBuffer = new StringBuilder(3 * 1024);
+                    StringBuilder strBuffer = new StringBuilder(10 * 1024);
 
                     strTrans = new StringBuilder(send);
                     var ret = SendBuf(strTrans, send.Length, 5);
@@ -1230,6 +1276,7 @@ namespace EFT_Payment
             {
                 _log.Error("Saleadvice错误", ex);
                 System.Console.WriteLine(ex);
+                result.STATUS = "TRANS ERROR";
                 CloseSerial();
             }
         }
@@ -1324,8 +1371,8 @@ namespace EFT_Payment
                         clientSocket.Send(msg);
 
                         // 接收数据
-                        m_RecvOffset = clientSocket.Receive(m_ReceiveBuffer, m_ReceiveBuffer.Length, 0);
-                        if (m_RecvOffset >= 0)
+                        m_RecvOffset = ReceiveAll(clientSocket, 0);
+                        if (m_RecvOffset > 0)
                         {
                             iFlag = 1;
                         }
@@ -1335,7 +1382,10 @@ namespace EFT_Payment
                         if (clientSocket != null)
                         {
                             //关闭创建的Socket连接
-                            clientSocket.Shutdown(SocketShutdown.Both);
+                            if (clientSocket.Connected)
+                            {
+                                clientSocket.Shutdown(SocketShutdown.Both);
+                            }
                             clientSocket.Close();
                         }
                     }
@@ -1357,7 +1407,7 @@ namespace EFT_Payment
                 {
                     StringBuilder strTrans = new StringBuilder(3 * 1024);
                     StringBuilder strHeader = new StringBuilder(5);
-                    StringBuilder strBuffer = new StringBuilder(3 * 1024);
+                    StringBuilder strBuffer = new StringBuilder(10 * 1024);
 
                     strTrans = new StringBuilder(send);
                     var ret = SendBuf(strTrans, send.Length, 5);
@@ -1406,6 +1456,7 @@ namespace EFT_Payment
             {
                 _log.Error("LOGON错误", ex);
                 System.Console.WriteLine(ex);
+                result.STATUS = "TRANS ERROR";
                 CloseSerial();
             }
         }
@@ -1496,8 +1547,8 @@ namespace EFT_Payment
                         clientSocket.Send(msg);
 
                         // 接收数据
-                        m_RecvOffset = clientSocket.Receive(m_ReceiveBuffer, m_ReceiveBuffer.Length, 0);
-                        if (m_RecvOffset >= 0)
+                        m_RecvOffset = ReceiveAll(clientSocket, 0);
+                        if (m_RecvOffset > 0)
                         {
                             iFlag = 1;
                         }
@@ -1507,7 +1558,10 @@ namespace EFT_Payment
                         if (clientSocket != null)
                         {
                             //关闭创建的Socket连接
-                            clientSocket.Shutdown(SocketShutdown.Both);
+                            if (clientSocket.Connected)
+                            {
+                                clientSocket.Shutdown(SocketShutdown.Both);
+                            }
                             clientSocket.Close();
                         }
                     }
@@ -1529,7 +1583,7 @@ namespace EFT_Payment
                 {
                     StringBuilder strTrans = new StringBuilder(3 * 1024);
                     StringBuilder strHeader = new StringBuilder(5);
-                    StringBuilder strBuffer = new StringBuilder(3 * 1024);
+                    StringBuilder strBuffer = new StringBuilder(10 * 1024);
 
                     strTrans = new StringBuilder(send);
                     var ret = SendBuf(strTrans, send.Length, 5);
@@ -1578,6 +1632,7 @@ namespace EFT_Payment
             {
                 _log.Error("TOTAL 错误", ex);
                 System.Console.WriteLine(ex);
+                result.STATUS = "TRANS ERROR";
                 CloseSerial();
             }
         }
@@ -1678,8 +1733,8 @@ namespace EFT_Payment
                         clientSocket.Send(msg);
 
                         // 接收数据
-                        m_RecvOffset = clientSocket.Receive(m_ReceiveBuffer, m_ReceiveBuffer.Length, 0);
-                        if (m_RecvOffset >= 0)
+                        m_RecvOffset = ReceiveAll(clientSocket, 0);
+                        if (m_RecvOffset > 0)
                         {
                             iFlag = 1;
                         }
@@ -1689,7 +1744,10 @@ namespace EFT_Payment
                         if (clientSocket != null)
                         {
                             //关闭创建的Socket连接
-                            clientSocket.Shutdown(SocketShutdown.Both);
+                            if (clientSocket.Connected)
+                            {
+                                clientSocket.Shutdown(SocketShutdown.Both);
+                            }
                             clientSocket.Close();
                         }
                     }
@@ -1711,7 +1769,7 @@ namespace EFT_Payment
                 {
                     StringBuilder strTrans = new StringBuilder(3 * 1024);
                     StringBuilder strHeader = new StringBuilder(5);
-                    StringBuilder strBuffer = new StringBuilder(3 * 1024);
+                    StringBuilder strBuffer = new StringBuilder(10 * 1024);
 
                     strTrans = new StringBuilder(send);
                     var ret = SendBuf(strTrans, send.Length, 5);
@@ -1759,6 +1817,7 @@ namespace EFT_Payment
             {
                 _log.Error("Summary 错误", ex);
                 System.Console.WriteLine(ex);
+                result.STATUS = "TRANS ERROR";
                 CloseSerial();
             }
         }
@@ -1835,7 +1894,7 @@ namespace EFT_Payment
 
 
                 //Format the request
-                string sendraw = string.Format("{{\"CMD\":\"PREAUTH\",\"TYPE\":\"{0}\",\"AMT\":{1},\"ECRREF\":\"{2}\"}}", payment_type, amount, ecr_ref);
+                string sendraw = string.Format(CultureInfo.InvariantCulture, "{{\"CMD\":\"PREAUTH\",\"TYPE\":\"{0}\",\"AMT\":{1},\"ECRREF\":\"{2}\"}}", payment_type, amount, ecr_ref);
 
                 string MD5String = Tool.GetMD5(sendraw);
                 string send = "@" + MD5String + sendraw;
@@ -1874,8 +1933,8 @@ namespace EFT_Payment
                         clientSocket.Send(msg);
 
                         // 接收数据
-                        m_RecvOffset = clientSocket.Receive(m_ReceiveBuffer, m_ReceiveBuffer.Length, 0);
-                        if (m_RecvOffset >= 0)
+                        m_RecvOffset = ReceiveAll(clientSocket, 0);
+                        if (m_RecvOffset > 0)
                         {
                             iFlag = 1;
                         }
@@ -1885,7 +1944,10 @@ namespace EFT_Payment
                         if (clientSocket != null)
                         {
                             //关闭创建的Socket连接
-                            clientSocket.Shutdown(SocketShutdown.Both);
+                            if (clientSocket.Connected)
+                            {
+                                clientSocket.Shutdown(SocketShutdown.Both);
+                            }
                             clientSocket.Close();
                         }
                     }
@@ -1907,7 +1969,7 @@ namespace EFT_Payment
                 {
                     StringBuilder strTrans = new StringBuilder(3 * 1024);
                     StringBuilder strHeader = new StringBuilder(5);
-                    StringBuilder strBuffer = new StringBuilder(3 * 1024);
+                    StringBuilder strBuffer = new StringBuilder(10 * 1024);
 
                     strTrans = new StringBuilder(send);
                     var ret = SendBuf(strTrans, send.Length, 5);
@@ -1956,6 +2018,7 @@ namespace EFT_Payment
             {
                 _log.Error("PreAuth错误", ex);
                 System.Console.WriteLine(ex);
+                result.STATUS = "TRANS ERROR";
                 CloseSerial();
             }
         }
@@ -2015,7 +2078,7 @@ namespace EFT_Payment
 
                 //Format the request
                 string sendraw =
-                     string.Format("{{\"CMD\":\"PREAUTHVOID\",\"TYPE\":\"{0}\",\"AMT\":{1},\"ECRREF\":\"{2}\",\"OLDAUTHCODE\":\"{3}\",\"OLDDATE\":\"{4}\"}}", payment_type, amount, ecr_ref, authcode, olddate);
+                     string.Format(CultureInfo.InvariantCulture, "{{\"CMD\":\"PREAUTHVOID\",\"TYPE\":\"{0}\",\"AMT\":{1},\"ECRREF\":\"{2}\",\"OLDAUTHCODE\":\"{3}\",\"OLDDATE\":\"{4}\"}}", payment_type, amount, ecr_ref, authcode, olddate);
 
                 string MD5String = Tool.GetMD5(sendraw);
                 string send = "@" + MD5String + sendraw;
@@ -2054,8 +2117,8 @@ namespace EFT_Payment
                         clientSocket.Send(msg);
 
                         // 接收数据
-                        m_RecvOffset = clientSocket.Receive(m_ReceiveBuffer, m_ReceiveBuffer.Length, 0);
-                        if (m_RecvOffset >= 0)
+                        m_RecvOffset = ReceiveAll(clientSocket, 0);
+                        if (m_RecvOffset > 0)
                         {
                             iFlag = 1;
                         }
@@ -2065,7 +2128,10 @@ namespace EFT_Payment
                         if (clientSocket != null)
                         {
                             //关闭创建的Socket连接
-                            clientSocket.Shutdown(SocketShutdown.Both);
+                            if (clientSocket.Connected)
+                            {
+                                clientSocket.Shutdown(SocketShutdown.Both);
+                            }
                             clientSocket.Close();
                         }
                     }
@@ -2087,7 +2153,7 @@ namespace EFT_Payment
                 {
                     StringBuilder strTrans = new StringBuilder(3 * 1024);
                     StringBuilder strHeader = new StringBuilder(5);
-                    StringBuilder strBuffer = new StringBuilder(3 * 1024);
+                    StringBuilder strBuffer = new StringBuilder(10 * 1024);
 
                     strTrans = new StringBuilder(send);
                     var ret = SendBuf(strTrans, send.Length, 5);
@@ -2135,6 +2201,7 @@ namespace EFT_Payment
             {
                 _log.Error("PreAuthVoid 错误", ex);
                 System.Console.WriteLine(ex);
+                result.STATUS = "TRANS ERROR";
                 CloseSerial();
             }
         }
@@ -2201,28 +2268,28 @@ namespace EFT_Payment
                 {
                     if (expr.Equals(""))
                     {
-                        sendraw = string.Format("{{\"CMD\":\"PREAUTHCOMPLE\",\"TYPE\":\"{0}\",\"AMT\":{1},\"ECRREF\":\"{2}\",\"OLDAUTHCODE\":\"{3}\",\"OLDDATE\":\"{4}\"}}", payment_type, amount, ecr_ref, authcode, olddate);
+                        sendraw = string.Format(CultureInfo.InvariantCulture, "{{\"CMD\":\"PREAUTHCOMPLE\",\"TYPE\":\"{0}\",\"AMT\":{1},\"ECRREF\":\"{2}\",\"OLDAUTHCODE\":\"{3}\",\"OLDDATE\":\"{4}\"}}", payment_type, amount, ecr_ref, authcode, olddate);
                     }
                     else
                     {
-                        sendraw = string.Format("{{\"CMD\":\"PREAUTHCOMPLE\",\"TYPE\":\"{0}\",\"AMT\":{1},\"ECRREF\":\"{2}\",\"OLDAUTHCODE\":\"{3}\",\"OLDDATE\":\"{4}\",\"EXPR\":\"{5}\"}}", payment_type, amount, ecr_ref, authcode, olddate,expr);
+                        sendraw = string.Format(CultureInfo.InvariantCulture, "{{\"CMD\":\"PREAUTHCOMPLE\",\"TYPE\":\"{0}\",\"AMT\":{1},\"ECRREF\":\"{2}\",\"OLDAUTHCODE\":\"{3}\",\"OLDDATE\":\"{4}\",\"EXPR\":\"{5}\"}}", payment_type, amount, ecr_ref, authcode, olddate,expr);
                     }
                 }
                 else 
                 {
                     if(expr.Equals(""))
                     {
-                        sendraw = string.Format("{{\"CMD\":\"PREAUTHCOMPLE\",\"TYPE\":\"{0}\",\"AMT\":{1},\"ECRREF\":\"{2}\",\"OLDAUTHCODE\":\"{3}\",\"OLDDATE\":\"{4}\",\"PAN\":\"{5}\"}}", payment_type, amount, ecr_ref, authcode, olddate, Pan);
+                        sendraw = string.Format(CultureInfo.InvariantCulture, "{{\"CMD\":\"PREAUTHCOMPLE\",\"TYPE\":\"{0}\",\"AMT\":{1},\"ECRREF\":\"{2}\",\"OLDAUTHCODE\":\"{3}\",\"OLDDATE\":\"{4}\",\"PAN\":\"{5}\"}}", payment_type, amount, ecr_ref, authcode, olddate, Pan);
                     }
                     else
                     {
-                        sendraw = string.Format("{{\"CMD\":\"PREAUTHCOMPLE\",\"TYPE\":\"{0}\",\"AMT\":{1},\"ECRREF\":\"{2}\",\"OLDAUTHCODE\":\"{3}\",\"OLDDATE\":\"{4}\",\"PAN\":\"{5}\",\"EXPR\":\"{6}\"}}", payment_type, amount, ecr_ref, authcode, olddate, Pan,expr);
+                        sendraw = string.Format(CultureInfo.InvariantCulture, "{{\"CMD\":\"PREAUTHCOMPLE\",\"TYPE\":\"{0}\",\"AMT\":{1},\"ECRREF\":\"{2}\",\"OLDAUTHCODE\":\"{3}\",\"OLDDATE\":\"{4}\",\"PAN\":\"{5}\",\"EXPR\":\"{6}\"}}", payment_type, amount, ecr_ref, authcode, olddate, Pan,expr);
                     }
                 }
 
                 string MD5String = Tool.GetMD5(sendraw);
                 string send = "@" + MD5String + sendraw;
-                _log.Info("写入数据(加密前)为" + send);
+                _log.Info("写入数据(加密前)为" + Regex.Replace(send, "\"(PAN|EXPR)\":\"[^\"]*\"", "\"$1\":\"****\"")); //卡号、有效期不写入日志
 
                 send = String.Format("{0:D4}{1}", DORTATIA.WMApp.Comm.Helper.Encrypt.DES3Helper.EncryStr3DES(send, key).Length, DORTATIA.WMApp.Comm.Helper.Encrypt.DES3Helper.EncryStr3DES(send, key));
 
@@ -2257,8 +2324,8 @@ namespace EFT_Payment
                         clientSocket.Send(msg);
 
                         // 接收数据
-                        m_RecvOffset = clientSocket.Receive(m_ReceiveBuffer, m_ReceiveBuffer.Length, 0);
-                        if (m_RecvOffset >= 0)
+                        m_RecvOffset = ReceiveAll(clientSocket, 0);
+                        if (m_RecvOffset > 0)
                         {
                             iFlag = 1;
                         }
@@ -2268,7 +2335,10 @@ namespace EFT_Payment
                         if (clientSocket != null)
                         {
                             //关闭创建的Socket连接
-                            clientSocket.Shutdown(SocketShutdown.Both);
+                            if (clientSocket.Connected)
+                            {
+                                clientSocket.Shutdown(SocketShutdown.Both);
+                            }
                             clientSocket.Close();
                         }
                     }
@@ -2290,7 +2360,7 @@ namespace EFT_Payment
                 {
                     StringBuilder strTrans = new StringBuilder(3 * 1024);
                     StringBuilder strHeader = new StringBuilder(5);
-                    StringBuilder strBuffer = new StringBuilder(3 * 1024);
+                    StringBuilder strBuffer = new StringBuilder(10 * 1024);
 
                     strTrans = new StringBuilder(send);
                     var ret = SendBuf(strTrans, send.Length, 5);
@@ -2339,6 +2409,7 @@ namespace EFT_Payment
             {
                 _log.Error("PreAuthComple 错误", ex);
                 System.Console.WriteLine(ex);
+                result.STATUS = "TRANS ERROR";
                 CloseSerial();
             }
         }
@@ -2396,7 +2467,7 @@ namespace EFT_Payment
 
 
                 //Format the request
-                string sendraw = string.Format("{{\"CMD\":\"OFFILE\",\"TYPE\":\"{0}\",\"AMT\":{1},\"ECRREF\":\"{2}\",\"AUTHCODE\":\"{3}\"}}", payment_type, amount, ecr_ref, authcode);
+                string sendraw = string.Format(CultureInfo.InvariantCulture, "{{\"CMD\":\"OFFILE\",\"TYPE\":\"{0}\",\"AMT\":{1},\"ECRREF\":\"{2}\",\"AUTHCODE\":\"{3}\"}}", payment_type, amount, ecr_ref, authcode);
 
                 string MD5String = Tool.GetMD5(sendraw);
                 string send = "@" + MD5String + sendraw;
@@ -2435,8 +2506,8 @@ namespace EFT_Payment
                         clientSocket.Send(msg);
 
                         // 接收数据
-                        m_RecvOffset = clientSocket.Receive(m_ReceiveBuffer, m_ReceiveBuffer.Length, 0);
-                        if (m_RecvOffset >= 0)
+                        m_RecvOffset = ReceiveAll(clientSocket, 0);
+                        if (m_RecvOffset > 0)
                         {
                             iFlag = 1;
                         }
@@ -2446,7 +2517,10 @@ namespace EFT_Payment
                         if (clientSocket != null)
                         {
                             //关闭创建的Socket连接
-                            clientSocket.Shutdown(SocketShutdown.Both);
+                            if (clientSocket.Connected)
+                            {
+                                clientSocket.Shutdown(SocketShutdown.Both);
+                            }
                             clientSocket.Close();
                         }
                     }
@@ -2468,7 +2542,7 @@ namespace EFT_Payment
                 {
                     StringBuilder strTrans = new StringBuilder(3 * 1024);
                     StringBuilder strHeader = new StringBuilder(5);
-                    StringBuilder strBuffer = new StringBuilder(3 * 1024);
+                    StringBuilder strBuffer = new StringBuilder(10 * 1024);
 
                     strTrans = new StringBuilder(send);
                     var ret = SendBuf(strTrans, send.Length, 5);
@@ -2516,6 +2590,7 @@ namespace EFT_Payment
             {
                 _log.Error("Offline 错误", ex);
                 System.Console.WriteLine(ex);
+                result.STATUS = "TRANS ERROR";
                 CloseSerial();
             }
         }
@@ -2584,7 +2659,7 @@ namespace EFT_Payment
                 else
                 {
                     sendraw =
-                        string.Format("{{\"CMD\":\"TIPS\",\"TYPE\":\"{0}\",\"AMT\":{3},\"ECRREF\":\"{2}\",\"TRACE\":\"{1}\"}}", payment_type, trace, ecr_ref, amount);
+                        string.Format(CultureInfo.InvariantCulture, "{{\"CMD\":\"TIPS\",\"TYPE\":\"{0}\",\"AMT\":{3},\"ECRREF\":\"{2}\",\"TRACE\":\"{1}\"}}", payment_type, trace, ecr_ref, amount);
                 }
 
                 string MD5String = Tool.GetMD5(sendraw);
@@ -2624,8 +2699,8 @@ namespace EFT_Payment
                         clientSocket.Send(msg);
 
                         // 接收数据
-                        m_RecvOffset = clientSocket.Receive(m_ReceiveBuffer, m_ReceiveBuffer.Length, 0);
-                        if (m_RecvOffset >= 0)
+                        m_RecvOffset = ReceiveAll(clientSocket, 0);
+                        if (m_RecvOffset > 0)
                         {
                             iFlag = 1;
                         }
@@ -2635,7 +2710,10 @@ namespace EFT_Payment
                         if (clientSocket != null)
                         {
                             //关闭创建的Socket连接
-                            clientSocket.Shutdown(SocketShutdown.Both);
+                            if (clientSocket.Connected)
+                            {
+                                clientSocket.Shutdown(SocketShutdown.Both);
+                            }
                             clientSocket.Close();
                         }
                     }
@@ -2657,7 +2735,7 @@ namespace EFT_Payment
                 {
                     StringBuilder strTrans = new StringBuilder(3 * 1024);
                     StringBuilder strHeader = new StringBuilder(5);
-                    StringBuilder strBuffer = new StringBuilder(3 * 1024);
+                    StringBuilder strBuffer = new StringBuilder(10 * 1024);
 
                     strTrans = new StringBuilder(send);
                     var ret = SendBuf(strTrans, send.Length, 5);
@@ -2706,6 +2784,7 @@ namespace EFT_Payment
             {
                 _log.Error("Tips 错误", ex);
                 System.Console.WriteLine(ex);
+                result.STATUS = "TRANS ERROR";
                 CloseSerial();
             }
         }
@@ -2767,12 +2846,12 @@ namespace EFT_Payment
                 if (InstallNo.Length != 0)
                 {
                     sendraw =
-                        string.Format("{{\"CMD\":\"INSTALLMENTSALE\",\"TYPE\":\"{0}\",\"AMT\":{1},\"ECRREF\":\"{2}\",\"INSTALLMENTNO\":\"{3}\"}}", payment_type, amount, ecr_ref,InstallNo);
+                        string.Format(CultureInfo.InvariantCulture, "{{\"CMD\":\"INSTALLMENTSALE\",\"TYPE\":\"{0}\",\"AMT\":{1},\"ECRREF\":\"{2}\",\"INSTALLMENTNO\":\"{3}\"}}", payment_type, amount, ecr_ref,InstallNo);
                 }
                 else
                 {
                     sendraw =
-                        string.Format("{{\"CMD\":\"INSTALLMENTSALE\",\"TYPE\":\"{0}\",\"AMT\":{1},\"ECRREF\":\"{2}\"}}", payment_type, amount, ecr_ref);
+                        string.Format(CultureInfo.InvariantCulture, "{{\"CMD\":\"INSTALLMENTSALE\",\"TYPE\":\"{0}\",\"AMT\":{1},\"ECRREF\":\"{2}\"}}", payment_type, amount, ecr_ref);
                 }
 
                 string MD5String = Tool.GetMD5(sendraw);
@@ -2812,8 +2891,8 @@ namespace EFT_Payment
                         clientSocket.Send(msg);
 
                         // 接收数据
-                        m_RecvOffset = clientSocket.Receive(m_ReceiveBuffer, m_ReceiveBuffer.Length, 0);
-                        if (m_RecvOffset >= 0)
+                        m_RecvOffset = ReceiveAll(clientSocket, 0);
+                        if (m_RecvOffset > 0)
                         {
                             iFlag = 1;
                         }
@@ -2823,7 +2902,10 @@ namespace EFT_Payment
                         if (clientSocket != null)
                         {
                             //关闭创建的Socket连接
-                            clientSocket.Shutdown(SocketShutdown.Both);
+                            if (clientSocket.Connected)
+                            {
+                                clientSocket.Shutdown(SocketShutdown.Both);
+                            }
                             clientSocket.Close();
                         }
                     }
@@ -2845,7 +2927,7 @@ namespace EFT_Payment
                 {
                     StringBuilder strTrans = new StringBuilder(3 * 1024);
                     StringBuilder strHeader = new StringBuilder(5);
-                    StringBuilder strBuffer = new StringBuilder(3 * 1024);
+                    StringBuilder strBuffer = new StringBuilder(10 * 1024);
 
                     strTrans = new StringBuilder(send);
                     var ret = SendBuf(strTrans, send.Length, 5);
@@ -2893,6 +2975,7 @@ namespace EFT_Payment
             {
                 _log.Error("InstallmentSale 错误", ex);
                 System.Console.WriteLine(ex);
+                result.STATUS = "TRANS ERROR";
                 CloseSerial();
             }
         }
@@ -2950,7 +3033,7 @@ namespace EFT_Payment
 
                 //Format the request
                 string sendraw =
-                                string.Format("{{\"CMD\":\"INTEGRALSALE\",\"TYPE\":\"{0}\",\"AMT\":{1},\"ECRREF\":\"{2}\"}}", payment_type, amount, ecr_ref);
+                                string.Format(CultureInfo.InvariantCulture, "{{\"CMD\":\"INTEGRALSALE\",\"TYPE\":\"{0}\",\"AMT\":{1},\"ECRREF\":\"{2}\"}}", payment_type, amount, ecr_ref);
 
                 string MD5String = Tool.GetMD5(sendraw);
                 string send = "@" + MD5String + sendraw;
@@ -2989,8 +3072,8 @@ namespace EFT_Payment
                         clientSocket.Send(msg);
 
                         // 接收数据
-                        m_RecvOffset = clientSocket.Receive(m_ReceiveBuffer, m_ReceiveBuffer.Length, 0);
-                        if (m_RecvOffset >= 0)
+                        m_RecvOffset = ReceiveAll(clientSocket, 0);
+                        if (m_RecvOffset > 0)
                         {
                             iFlag = 1;
                         }
@@ -3000,7 +3083,10 @@ namespace EFT_Payment
                         if (clientSocket != null)
                         {
                             //关闭创建的Socket连接
-                            clientSocket.Shutdown(SocketShutdown.Both);
+                            if (clientSocket.Connected)
+                            {
+                                clientSocket.Shutdown(SocketShutdown.Both);
+                            }
                             clientSocket.Close();
                         }
                     }
@@ -3022,7 +3108,7 @@ namespace EFT_Payment
                 {
                     StringBuilder strTrans = new StringBuilder(3 * 1024);
                     StringBuilder strHeader = new StringBuilder(5);
-                    StringBuilder strBuffer = new StringBuilder(3 * 1024);
+                    StringBuilder strBuffer = new StringBuilder(10 * 1024);
 
                     strTrans = new StringBuilder(send);
                     var ret = SendBuf(strTrans, send.Length, 5);
@@ -3070,6 +3156,7 @@ namespace EFT_Payment
             {
                 _log.Error("IntegralSale 错误", ex);
                 System.Console.WriteLine(ex);
+                result.STATUS = "TRANS ERROR";
                 CloseSerial();
             }
         }
