@@ -17,8 +17,7 @@ namespace Bank
         {
             bool rst = false;
 
-            Decimal money1 = System.Math.Abs(oInfo.TradeMoney);
-            String money = Convert.ToInt32(money1 * 100).ToString("000000000000");
+            String money = Convert.ToInt32(Math.Abs(oInfo.TradeMoney) * 100).ToString("000000000000");
 
             if (!IsNumber(storeCode))
                 storeCode = new String('1', 8);
@@ -59,7 +58,7 @@ namespace Bank
             payIn.transDate = oInfo.TradeDate;//只有撤销参数才会使用到
 
 
-            var aJson = new System.Web.Script.Serialization.JavaScriptSerializer();
+            var aJson = new JavaScriptSerializer();
             string strPayIn = aJson.Serialize(payIn);
             string strPayOut = "";
 
@@ -67,19 +66,17 @@ namespace Bank
 
             try
             {
-                Logger.WriteLine("调用交通银行支付接口，传入信息 " + strPayIn.ToString());
+                Logger.WriteLine("调用交通银行支付接口，传入信息 " + strPayIn);
 
 
 
-                int result = APOSBankTrans(strPayIn.ToString(), outParam);
+                int result = APOSBankTrans(strPayIn, outParam);
 
                 strPayOut = outParam.ToString();
 
-                Logger.WriteLine("接口返回信息: " + outParam.ToString());
+                Logger.WriteLine("接口返回信息: " + strPayOut);
 
-                var payOut = new COMMPayOut();
-                var tmpObj = aJson.Deserialize(strPayOut, payOut.GetType());
-                payOut = (COMMPayOut)tmpObj;
+                var payOut = aJson.Deserialize<COMMPayOut>(strPayOut);
 
                 if (result == 0)
                 {
@@ -110,10 +107,10 @@ namespace Bank
 
 
 
-        static private string GBKSubstring(string s, int starIndex, int len)
+        static private string GBKSubstring(string s, int startIndex, int len)
         {
             byte[] bytes = System.Text.Encoding.GetEncoding("GB2312").GetBytes(s.ToCharArray());
-            return System.Text.Encoding.Default.GetString(bytes, starIndex, len);
+            return System.Text.Encoding.Default.GetString(bytes, startIndex, len);
         }
 
         static private string GetBankName(string bankCode)
@@ -234,7 +231,7 @@ namespace Bank
             bool isNum = false;
             try
             {
-                int num = Convert.ToInt32(strValue);
+                Convert.ToInt32(strValue);
                 isNum = true;
             }
             catch

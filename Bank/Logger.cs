@@ -17,7 +17,7 @@ namespace Bank
         {
             get
             {
-                return defaultLogFilePath ?? defaultLogFilePath;
+                return defaultLogFilePath;
             }
         }
 

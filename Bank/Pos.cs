@@ -1,4 +1,3 @@
-using Bank;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -35,8 +34,6 @@ namespace Bank
 
                     if (jObj.ContainsKey("TradeCode"))
                         posInfo.ReferenceCode = jObj["TradeCode"].ToString();
-                    if (jObj.ContainsKey("VoucherCode"))
-                        posInfo.VoucherCode = jObj["VoucherCode"].ToString();
 
                     if (jObj.ContainsKey("VoucherCode"))
                         posInfo.VoucherCode = jObj["VoucherCode"].ToString();
@@ -45,7 +42,7 @@ namespace Bank
                     if (jObj.ContainsKey("TradeDate"))
                     {
                         var tD = jObj["TradeDate"].ToString();
-                        if (tD.Contains("-") == true)
+                        if (tD.Contains("-"))
                         {
                             posInfo.TradeDate = Convert.ToDateTime(tD).ToString("yyyyMMdd");
                         }
@@ -65,7 +62,7 @@ namespace Bank
                     else
                     {
 
-                        outInfo = "{\"code\":888,\"message\":" + JsonConvert.ToString(posInfo.Message.ToString()) + "}";
+                        outInfo = "{\"code\":888,\"message\":" + JsonConvert.ToString(posInfo.Message) + "}";
                     }
 
                 }

@@ -13,7 +13,7 @@ namespace Printer
         //获取日志存放文件路径
         static string LogFilePath
         {
-            get { return defaultLogFilePath ?? defaultLogFilePath; } //获得日志文件存放路径
+            get { return defaultLogFilePath; } //获得日志文件存放路径
 
         }
 
