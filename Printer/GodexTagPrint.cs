@@ -46,48 +46,47 @@ namespace Printer
                         var top = 0;
                         var left = 0;
                         var printType = "";        ////如 "printtype":"barcode"  printtype     barcode  fQuantity
-                        var text = "";
                         var column = "";
 
-                        if (item.Contains("{") && item.Length > 0)
+                        if (item.Contains("{"))
                         {
-                            var itemArray = item.Split('{');
-                            foreach (var itemArray1 in itemArray)
+                            var fields = item.Split('{');
+                            foreach (var field in fields)
                             {
-                                if (!(itemArray1 == "") && itemArray1.Length > 0)
+                                if (field.Length > 0)
                                 {
-                                    var s = itemArray1.Trim();
-                                    var text1 = s.Substring(s.IndexOf("}") + 1);
-                                    var itemArray1Array = itemArray1.Split(',');
-                                    foreach (var itemArray2 in itemArray1Array)
+                                    var trimmed = field.Trim();
+                                    var fieldText = trimmed.Substring(trimmed.IndexOf("}") + 1);
+                                    var attributes = field.Split(',');
+                                    foreach (var attribute in attributes)
                                     {
-                                        if (itemArray2.Contains("fontSize"))
+                                        if (attribute.Contains("fontSize"))
                                         {
                                             //字体大小
-                                            fontsize = Convert.ToInt32(double.Parse(itemArray2.Substring(itemArray2.IndexOf(":") + 2, itemArray2.Length - 1 - (itemArray2.IndexOf(":") + 2)))); ;
+                                            fontsize = Convert.ToInt32(double.Parse(attribute.Substring(attribute.IndexOf(":") + 2, attribute.Length - 1 - (attribute.IndexOf(":") + 2))));
                                         }
-                                        else if (itemArray2.Contains("top"))
+                                        else if (attribute.Contains("top"))
                                         {
-                                            top = Convert.ToInt32(double.Parse(itemArray2.Substring(itemArray2.IndexOf(":") + 1)) * 100);
+                                            top = Convert.ToInt32(double.Parse(attribute.Substring(attribute.IndexOf(":") + 1)) * 100);
                                         }
-                                        else if (itemArray2.Contains("left"))
+                                        else if (attribute.Contains("left"))
                                         {
-                                            left = Convert.ToInt32(double.Parse(itemArray2.Substring(itemArray2.IndexOf(":") + 1)) * 100) + 30;
+                                            left = Convert.ToInt32(double.Parse(attribute.Substring(attribute.IndexOf(":") + 1)) * 100) + 30;
                                         }
-                                        else if (itemArray2.Contains("printtype"))
+                                        else if (attribute.Contains("printtype"))
                                         {
-                                            printType = itemArray2.Substring(itemArray2.IndexOf(":") + 2, (itemArray2.IndexOf("}") - 1) - itemArray2.IndexOf(":") - 2);
+                                            printType = attribute.Substring(attribute.IndexOf(":") + 2, (attribute.IndexOf("}") - 1) - attribute.IndexOf(":") - 2);
 
                                             if (printType.Equals("barcode"))
                                             {
                                                 //条形码处理
-                                                if (text1.Contains("$"))
+                                                if (fieldText.Contains("$"))
                                                 {
-                                                    barcodeText = text1.Substring(text1.IndexOf("$") + 1);
+                                                    barcodeText = fieldText.Substring(fieldText.IndexOf("$") + 1);
                                                 }
                                                 else
                                                 {
-                                                    barcodeText = text1;
+                                                    barcodeText = fieldText;
                                                 }
 
                                                 barcodetop = top;
@@ -97,13 +96,13 @@ namespace Printer
                                             {
                                                 //二维码
                                                 isQrCodeExt = true;
-                                                if (text1.Contains("$"))
+                                                if (fieldText.Contains("$"))
                                                 {
-                                                    qrCodeValues = text1.Substring(text1.IndexOf("$") + 1);
+                                                    qrCodeValues = fieldText.Substring(fieldText.IndexOf("$") + 1);
                                                 }
                                                 else
                                                 {
-                                                    qrCodeValues = text1;
+                                                    qrCodeValues = fieldText;
                                                 }
 
                                                 qrcodetop = top;
@@ -111,7 +110,7 @@ namespace Printer
                                             }
 
                                         }
-                                        else if (itemArray2.Contains("column") && itemArray2.Contains("fQuantity"))
+                                        else if (attribute.Contains("column") && attribute.Contains("fQuantity"))
                                         {
                                             column = "fQuantity";
                                         }
@@ -123,11 +122,11 @@ namespace Printer
                                         //打印文本
                                         if (column == "fQuantity")
                                         {
-                                            this.Printer.Command.PrintText(left, top, fontsize * 3, "Arial", k + "/" + text1);
+                                            this.Printer.Command.PrintText(left, top, fontsize * 3, "Arial", k + "/" + fieldText);
                                         }
                                         else
                                         {
-                                            this.Printer.Command.PrintText(left, top, fontsize * 3, "Arial", text1);
+                                            this.Printer.Command.PrintText(left, top, fontsize * 3, "Arial", fieldText);
                                         }
                                     }
                                 }
@@ -173,22 +172,22 @@ namespace Printer
 
             foreach (var item in arr)
             {
-                if (item.Contains("{") && item.Length > 0)
+                if (item.Contains("{"))
                 {
-                    var itemArray = item.Split('{');
-                    foreach (var itemArray1 in itemArray)
+                    var fields = item.Split('{');
+                    foreach (var field in fields)
                     {
-                        if (!(itemArray1 == "") && itemArray1.Length > 0)
+                        if (field.Length > 0)
                         {
-                            var l = itemArray1.Trim();
-                            var text1 = l.Substring(l.IndexOf("}") + 1);
+                            var trimmed = field.Trim();
+                            var fieldText = trimmed.Substring(trimmed.IndexOf("}") + 1);
 
-                            var itemArray1Array = itemArray1.Split(',');
-                            foreach (var itemArray2 in itemArray1Array)
+                            var attributes = field.Split(',');
+                            foreach (var attribute in attributes)
                             {
-                                if (itemArray2.Contains("column") && itemArray2.Contains("fQuantity"))
+                                if (attribute.Contains("column") && attribute.Contains("fQuantity"))
                                 {
-                                    flotSum = Convert.ToInt32(double.Parse(text1));
+                                    flotSum = Convert.ToInt32(double.Parse(fieldText));
                                 }
                             }
                         }

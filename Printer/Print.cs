@@ -27,8 +27,7 @@ namespace Printer
                 pageWidth = args[2].ToString();
                 pageHeight = args[3].ToString();
             }
-            var result = await this.PrintGodexPriceTagAsync(printerName, message, pageWidth, pageHeight);
-            return result;
+            return await this.PrintGodexPriceTagAsync(printerName, message, pageWidth, pageHeight);
         }
 
 
@@ -42,8 +41,8 @@ namespace Printer
             {
                 if (item.Contains("@")) //包含@的为条形码文本
                 {
-                    GodexTagPrint group = new GodexTagPrint();
-                    group.Print(printerName, item, pageWidth, pageHeight, "false");
+                    GodexTagPrint tagPrint = new GodexTagPrint();
+                    tagPrint.Print(printerName, item, pageWidth, pageHeight, "false");
                 }
             }
 
