@@ -185,9 +185,9 @@ namespace EFT_Payment
 
             if (this.type == 2) //串口 
             {
-                int ret1 = OpenSerial(new StringBuilder(COMName), this.bps); // 打开串口
+                int openResult = OpenSerial(new StringBuilder(COMName), this.bps); // 打开串口
 
-                if (ret1 != 0)
+                if (openResult != 0)
                 {
                     _log.Error(String.Format("打开串口号[{0} - {1}]失败", this.COMName, this.bps));
                     result.STATUS = "COM ERROR";
@@ -197,7 +197,6 @@ namespace EFT_Payment
 
             try
             {
-                string strDebug;
                 StringBuilder strTrans;
                 StringBuilder strHeader;
                 StringBuilder strBuffer;
@@ -207,26 +206,24 @@ namespace EFT_Payment
                 _log.Info("amount=" + amount);
 
                 //获取密钥
-                int rr = GetKey(10);
-                if (rr == -2)
+                int keyResult = GetKey(10);
+                if (keyResult == -2)
                 {
                     result.RESP = "T6";
                     result.STATUS = "SN ERROR";
                     CloseSerial();
                     return;
                 }
-                else if (rr != 0)
+                else if (keyResult != 0)
                 {
                     result.RESP = "T5";
                     result.STATUS = "COM TEST TIMEOUT";
-                    CloseSerial();
                     CloseSerial();
                     return;
                 }
 
                 //Format the request
-                string sendraw = "";
-                sendraw = string.Format(CultureInfo.InvariantCulture, "{{\"AMT\":{0},\"ECRREF\":\"{1}\",\"CMD\":\"SALE\",\"TYPE\":\"{2}\",\"TIPAMT\":{3}}}", amount, ecr_ref, payment_type, tipAmount);
+                string sendraw = string.Format(CultureInfo.InvariantCulture, "{{\"AMT\":{0},\"ECRREF\":\"{1}\",\"CMD\":\"SALE\",\"TYPE\":\"{2}\",\"TIPAMT\":{3}}}", amount, ecr_ref, payment_type, tipAmount);
                 string MD5String = Tool.GetMD5(sendraw);
                 string send = "@" + MD5String + sendraw;
                 _log.Info("写入数据(加密前)为" + send);
@@ -298,7 +295,6 @@ namespace EFT_Payment
                 }
                 else //COM串口方式
                 {
-                    strTrans = new StringBuilder(3 * 1024);
                     strHeader = new StringBuilder(5);
                     strBuffer = new StringBuilder(10 * 1024);
 
@@ -436,9 +432,9 @@ namespace EFT_Payment
 
             if (this.type == 2) //串口 
             {
-                int ret1 = OpenSerial(new StringBuilder(COMName), this.bps); // 打开串口
+                int openResult = OpenSerial(new StringBuilder(COMName), this.bps); // 打开串口
 
-                if (ret1 != 0)
+                if (openResult != 0)
                 {
                     _log.Error(String.Format("打开串口号[{0} - {1}]失败", this.COMName, this.bps));
                     result.STATUS = "COM ERROR";
@@ -452,15 +448,15 @@ namespace EFT_Payment
                 string sendraw = string.Format("{{\"TRACE\":\"{0}\",\"ECRREF\":\"{1}\",\"CMD\":\"VOID\",\"TYPE\":\"{2}\"}}", trace, ecr_ref,payment_type);
 
                 //获取密钥
-                int rr = GetKey(10);
-                if (rr == -2)
+                int keyResult = GetKey(10);
+                if (keyResult == -2)
                 {
                     result.RESP = "T6";
                     result.STATUS = "SN ERROR";
                     CloseSerial();
                     return;
                 }
-                else if (rr != 0)
+                else if (keyResult != 0)
                 {
                     result.RESP = "T5";
                     result.STATUS = "COM TEST TIMEOUT";
@@ -539,11 +535,10 @@ namespace EFT_Payment
                 }
                 else //COM串口方式
                 {
-                    StringBuilder strTrans = new StringBuilder(3 * 1024);
+                    StringBuilder strTrans = new StringBuilder(send);
                     StringBuilder strHeader = new StringBuilder(5);
                     StringBuilder strBuffer = new StringBuilder(10 * 1024);
 
-                    strTrans = new StringBuilder(send);
                     var ret = SendBuf(strTrans, send.Length, 5);
                     if (ret != 0)
                     {
@@ -612,9 +607,9 @@ namespace EFT_Payment
 
             if (this.type == 2) //串口 
             {
-                int ret1 = OpenSerial(new StringBuilder(COMName), this.bps); // 打开串口
+                int openResult = OpenSerial(new StringBuilder(COMName), this.bps); // 打开串口
 
-                if (ret1 != 0)
+                if (openResult != 0)
                 {
                     _log.Error(String.Format("打开串口号[{0} - {1}]失败", this.COMName, this.bps));
                     result.STATUS = "COM ERROR";
@@ -628,14 +623,14 @@ namespace EFT_Payment
                 _log.Info("ecr_ref=" + ecr_ref);
 
                 //获取密钥
-                int rr = GetKey(10);
-                if (rr == -2)
+                int keyResult = GetKey(10);
+                if (keyResult == -2)
                 {                   
                     result.STATUS = "SN ERROR";
                     CloseSerial();
                     return;
                 }
-                else if (rr != 0)
+                else if (keyResult != 0)
                 {                   
                     result.STATUS = "COM TEST TIMEOUT";
                     CloseSerial();
@@ -717,11 +712,10 @@ namespace EFT_Payment
                 }
                 else //COM串口方式
                 {
-                    StringBuilder strTrans = new StringBuilder(3 * 1024);
+                    StringBuilder strTrans = new StringBuilder(send);
                     StringBuilder strHeader = new StringBuilder(5);
                     StringBuilder strBuffer = new StringBuilder(10 * 1024);
 
-                    strTrans = new StringBuilder(send);
                     var ret = SendBuf(strTrans, send.Length, 5);
                     if (ret != 0)
                     {
@@ -849,19 +843,18 @@ namespace EFT_Payment
                         _log.Error("SN验证失败");
                         return -2;
                     }
-                    string encrytKey = result["KEY"].ToString();
-                    string dec = DORTATIA.WMApp.Comm.Helper.Encrypt.DES3Helper.DecryStr3DES(encrytKey, tekkey).TrimEnd('\b');
+                    string encryptedKey = result["KEY"].ToString();
+                    string dec = DORTATIA.WMApp.Comm.Helper.Encrypt.DES3Helper.DecryStr3DES(encryptedKey, tekkey).TrimEnd('\b');
                     key = ConvertHexToString(dec);
                     _log.Debug("当前密钥已更新");
                     return 0;
                 }
                 else//COM串口方式
                 {
-                    StringBuilder strTrans = new StringBuilder(3 * 1024);
+                    StringBuilder strTrans = new StringBuilder(send);
                     StringBuilder strHeader = new StringBuilder(5);
                     StringBuilder strBuffer = new StringBuilder(3 * 1024);
 
-                    strTrans = new StringBuilder(send);
                     var ret = SendBuf(strTrans, send.Length, 5);
                     if (ret != 0)
                     {
@@ -884,8 +877,8 @@ namespace EFT_Payment
                         _log.Error("SN验证失败");
                         return -2;
                     }
-                    string encrytKey = result["KEY"].ToString();
-                    string dec = DORTATIA.WMApp.Comm.Helper.Encrypt.DES3Helper.DecryStr3DES(encrytKey, tekkey).TrimEnd('\b');
+                    string encryptedKey = result["KEY"].ToString();
+                    string dec = DORTATIA.WMApp.Comm.Helper.Encrypt.DES3Helper.DecryStr3DES(encryptedKey, tekkey).TrimEnd('\b');
                     key = ConvertHexToString(dec);
                     _log.Debug("当前密钥已更新");
                     return 0;
@@ -945,9 +938,9 @@ namespace EFT_Payment
 
             if (this.type == 2) //串口 
             {
-                int ret1 = OpenSerial(new StringBuilder(COMName), this.bps); // 打开串口
+                int openResult = OpenSerial(new StringBuilder(COMName), this.bps); // 打开串口
 
-                if (ret1 != 0)
+                if (openResult != 0)
                 {
                     _log.Error(String.Format("打开串口号[{0} - {1}]失败", this.COMName, this.bps));
                     result.STATUS = "COM ERROR";
@@ -961,15 +954,15 @@ namespace EFT_Payment
                 string sendraw = string.Format("{{\"TRACE\":\"{0}\",\"ECRREF\":\"{1}\",\"CMD\":\"RETRIEVAL\",\"TYPE\":\"{2}\"}}", trace, ecr_ref, payment_type);
 
                 //获取密钥
-                int rr = GetKey(10);
-                if (rr == -2)
+                int keyResult = GetKey(10);
+                if (keyResult == -2)
                 {
                     result.RESP = "T6";
                     result.STATUS = "SN ERROR";
                     CloseSerial();
                     return;
                 }
-                else if (rr != 0)
+                else if (keyResult != 0)
                 {
                     result.RESP = "T5";
                     result.STATUS = "COM TEST TIMEOUT";
@@ -1049,11 +1042,10 @@ namespace EFT_Payment
                 }
                 else //COM串口方式
                 {
-                    StringBuilder strTrans = new StringBuilder(3 * 1024);
+                    StringBuilder strTrans = new StringBuilder(send);
                     StringBuilder strHeader = new StringBuilder(5);
                     StringBuilder strBuffer = new StringBuilder(10 * 1024);
 
-                    strTrans = new StringBuilder(send);
                     var ret = SendBuf(strTrans, send.Length, 5);
                     if (ret != 0)
                     {
@@ -1123,9 +1115,9 @@ namespace EFT_Payment
 
             if (this.type == 2) //串口 
             {
-                int ret1 = OpenSerial(new StringBuilder(COMName), this.bps); // 打开串口
+                int openResult = OpenSerial(new StringBuilder(COMName), this.bps); // 打开串口
 
-                if (ret1 != 0)
+                if (openResult != 0)
                 {
                     _log.Error(String.Format("打开串口号[{0} - {1}]失败", this.COMName, this.bps));
                     result.STATUS = "COM ERROR";
@@ -1139,15 +1131,15 @@ namespace EFT_Payment
                 string sendraw = string.Format("{{\"CMD\":\"SALEADVICE\",\"TYPE\":\"{0}\"}}", payment_type);
 
                 //获取密钥
-                int rr = GetKey(10);
-                if (rr == -2)
+                int keyResult = GetKey(10);
+                if (keyResult == -2)
                 {
                     result.RESP = "T6";
                     result.STATUS = "SN ERROR";
                     CloseSerial();
                     return;
                 }
-                else if (rr != 0)
+                else if (keyResult != 0)
                 {
                     result.RESP = "T5";
                     result.STATUS = "COM TEST TIMEOUT";
@@ -1226,11 +1218,10 @@ namespace EFT_Payment
                 }
                 else //COM串口方式
                 {
-                    StringBuilder strTrans = new StringBuilder(3 * 1024);
+                    StringBuilder strTrans = new StringBuilder(send);
                     StringBuilder strHeader = new StringBuilder(5);
                     StringBuilder strBuffer = new StringBuilder(10 * 1024);
 
-                    strTrans = new StringBuilder(send);
                     var ret = SendBuf(strTrans, send.Length, 5);
                     if (ret != 0)
                     {
@@ -1298,9 +1289,9 @@ namespace EFT_Payment
 
             if (this.type == 2) //串口 
             {
-                int ret1 = OpenSerial(new StringBuilder(COMName), this.bps); // 打开串口
+                int openResult = OpenSerial(new StringBuilder(COMName), this.bps); // 打开串口
                 
-                if (ret1 != 0)
+                if (openResult != 0)
                 {
                     _log.Error(String.Format("打开串口号[{0} - {1}]失败", this.COMName, this.bps));
                     result.STATUS = "COM ERROR";
@@ -1318,15 +1309,15 @@ namespace EFT_Payment
                 string sendraw = string.Format("{{\"CMD\":\"LOGON\",\"TYPE\":\"{0}\"}}", payment_type);
 
                 //获取密钥
-                int rr = GetKey(10);
-                if (rr == -2)
+                int keyResult = GetKey(10);
+                if (keyResult == -2)
                 {
                     result.RESP = "T6";
                     result.STATUS = "SN ERROR";
                     CloseSerial();
                     return;
                 }
-                else if (rr != 0)
+                else if (keyResult != 0)
                 {
                     result.RESP = "T5";
                     result.STATUS = "COM TEST TIMEOUT";
@@ -1405,11 +1396,10 @@ namespace EFT_Payment
                 }
                 else //COM串口方式
                 {
-                    StringBuilder strTrans = new StringBuilder(3 * 1024);
+                    StringBuilder strTrans = new StringBuilder(send);
                     StringBuilder strHeader = new StringBuilder(5);
                     StringBuilder strBuffer = new StringBuilder(10 * 1024);
 
-                    strTrans = new StringBuilder(send);
                     var ret = SendBuf(strTrans, send.Length, 5);
                     if (ret != 0)
                     {
@@ -1477,9 +1467,9 @@ namespace EFT_Payment
 
             if (this.type == 2) //串口 
             {
-                int ret1 = OpenSerial(new StringBuilder(COMName), this.bps); // 打开串口
+                int openResult = OpenSerial(new StringBuilder(COMName), this.bps); // 打开串口
 
-                if (ret1 != 0)
+                if (openResult != 0)
                 {
                     _log.Error(String.Format("打开串口号[{0} - {1}]失败", this.COMName, this.bps));
                     result.STATUS = "COM ERROR";
@@ -1492,14 +1482,14 @@ namespace EFT_Payment
                 _log.Info("payment_type=" + payment_type);
 
                 //获取密钥
-                int rr = GetKey(10);
-                if (rr == -2)
+                int keyResult = GetKey(10);
+                if (keyResult == -2)
                 {                   
                     result.STATUS = "SN ERROR";
                     CloseSerial();
                     return;
                 }
-                else if (rr != 0)
+                else if (keyResult != 0)
                 {                   
                     result.STATUS = "COM TEST TIMEOUT";
                     CloseSerial();
@@ -1581,11 +1571,10 @@ namespace EFT_Payment
                 }
                 else //COM串口方式
                 {
-                    StringBuilder strTrans = new StringBuilder(3 * 1024);
+                    StringBuilder strTrans = new StringBuilder(send);
                     StringBuilder strHeader = new StringBuilder(5);
                     StringBuilder strBuffer = new StringBuilder(10 * 1024);
 
-                    strTrans = new StringBuilder(send);
                     var ret = SendBuf(strTrans, send.Length, 5);
                     if (ret != 0)
                     {
@@ -1653,9 +1642,9 @@ namespace EFT_Payment
 
             if (this.type == 2) //串口 
             {
-                int ret1 = OpenSerial(new StringBuilder(COMName), this.bps); // 打开串口
+                int openResult = OpenSerial(new StringBuilder(COMName), this.bps); // 打开串口
 
-                if (ret1 != 0)
+                if (openResult != 0)
                 {
                     _log.Error(String.Format("打开串口号[{0} - {1}]失败", this.COMName, this.bps));
                     result.STATUS = "COM ERROR";
@@ -1668,14 +1657,14 @@ namespace EFT_Payment
                 _log.Info("payment_type=" + payment_type);
 
                 //获取密钥
-                int rr = GetKey(10);
-                if (rr == -2)
+                int keyResult = GetKey(10);
+                if (keyResult == -2)
                 {                   
                     result.STATUS = "SN ERROR";
                     CloseSerial();
                     return;
                 }
-                else if (rr != 0)
+                else if (keyResult != 0)
                 {                   
                     result.STATUS = "COM TEST TIMEOUT";
                     CloseSerial();
@@ -1767,11 +1756,10 @@ namespace EFT_Payment
                 }
                 else //COM串口方式
                 {
-                    StringBuilder strTrans = new StringBuilder(3 * 1024);
+                    StringBuilder strTrans = new StringBuilder(send);
                     StringBuilder strHeader = new StringBuilder(5);
                     StringBuilder strBuffer = new StringBuilder(10 * 1024);
 
-                    strTrans = new StringBuilder(send);
                     var ret = SendBuf(strTrans, send.Length, 5);
                     if (ret != 0)
                     {
@@ -1861,9 +1849,9 @@ namespace EFT_Payment
 
             if (this.type == 2) //串口 
             {
-                int ret1 = OpenSerial(new StringBuilder(COMName), this.bps); // 打开串口
+                int openResult = OpenSerial(new StringBuilder(COMName), this.bps); // 打开串口
 
-                if (ret1 != 0)
+                if (openResult != 0)
                 {
                     _log.Error(String.Format("打开串口号[{0} - {1}]失败", this.COMName, this.bps));
                     result.STATUS = "COM ERROR";
@@ -1876,15 +1864,15 @@ namespace EFT_Payment
                 _log.Info("payment_type=" + payment_type);
 
                 //获取密钥
-                int rr = GetKey(10);
-                if (rr == -2)
+                int keyResult = GetKey(10);
+                if (keyResult == -2)
                 {
                     result.RESP = "T6";
                     result.STATUS = "SN ERROR";
                     CloseSerial();
                     return;
                 }
-                else if (rr != 0)
+                else if (keyResult != 0)
                 {
                     result.RESP = "T5";
                     result.STATUS = "COM TEST TIMEOUT";
@@ -1967,11 +1955,10 @@ namespace EFT_Payment
                 }
                 else //COM串口方式
                 {
-                    StringBuilder strTrans = new StringBuilder(3 * 1024);
+                    StringBuilder strTrans = new StringBuilder(send);
                     StringBuilder strHeader = new StringBuilder(5);
                     StringBuilder strBuffer = new StringBuilder(10 * 1024);
 
-                    strTrans = new StringBuilder(send);
                     var ret = SendBuf(strTrans, send.Length, 5);
                     if (ret != 0)
                     {
@@ -2044,9 +2031,9 @@ namespace EFT_Payment
 
             if (this.type == 2) //串口 
             {
-                int ret1 = OpenSerial(new StringBuilder(COMName), this.bps); // 打开串口
+                int openResult = OpenSerial(new StringBuilder(COMName), this.bps); // 打开串口
 
-                if (ret1 != 0)
+                if (openResult != 0)
                 {
                     _log.Error(String.Format("打开串口号[{0} - {1}]失败", this.COMName, this.bps));
                     result.STATUS = "COM ERROR";
@@ -2059,15 +2046,15 @@ namespace EFT_Payment
                 _log.Info("payment_type=" + payment_type);
 
                 //获取密钥
-                int rr = GetKey(10);
-                if (rr == -2)
+                int keyResult = GetKey(10);
+                if (keyResult == -2)
                 {
                     result.RESP = "T6";
                     result.STATUS = "SN ERROR";
                     CloseSerial();
                     return;
                 }
-                else if (rr != 0)
+                else if (keyResult != 0)
                 {
                     result.RESP = "T5";
                     result.STATUS = "COM TEST TIMEOUT";
@@ -2151,11 +2138,10 @@ namespace EFT_Payment
                 }
                 else //COM串口方式
                 {
-                    StringBuilder strTrans = new StringBuilder(3 * 1024);
+                    StringBuilder strTrans = new StringBuilder(send);
                     StringBuilder strHeader = new StringBuilder(5);
                     StringBuilder strBuffer = new StringBuilder(10 * 1024);
 
-                    strTrans = new StringBuilder(send);
                     var ret = SendBuf(strTrans, send.Length, 5);
                     if (ret != 0)
                     {
@@ -2229,9 +2215,9 @@ namespace EFT_Payment
 
             if (this.type == 2) //串口 
             {
-                int ret1 = OpenSerial(new StringBuilder(COMName), this.bps); // 打开串口
+                int openResult = OpenSerial(new StringBuilder(COMName), this.bps); // 打开串口
 
-                if (ret1 != 0)
+                if (openResult != 0)
                 {
                     _log.Error(String.Format("打开串口号[{0} - {1}]失败", this.COMName, this.bps));
                     result.STATUS = "COM ERROR";
@@ -2244,15 +2230,15 @@ namespace EFT_Payment
                 _log.Info("payment_type=" + payment_type);
 
                 //获取密钥
-                int rr = GetKey(10);
-                if (rr == -2)
+                int keyResult = GetKey(10);
+                if (keyResult == -2)
                 {
                     result.RESP = "T6";
                     result.STATUS = "SN ERROR";
                     CloseSerial();
                     return;
                 }
-                else if (rr != 0)
+                else if (keyResult != 0)
                 {
                     result.RESP = "T5";
                     result.STATUS = "COM TEST TIMEOUT";
@@ -2358,11 +2344,10 @@ namespace EFT_Payment
                 }
                 else //COM串口方式
                 {
-                    StringBuilder strTrans = new StringBuilder(3 * 1024);
+                    StringBuilder strTrans = new StringBuilder(send);
                     StringBuilder strHeader = new StringBuilder(5);
                     StringBuilder strBuffer = new StringBuilder(10 * 1024);
 
-                    strTrans = new StringBuilder(send);
                     var ret = SendBuf(strTrans, send.Length, 5);
                     if (ret != 0)
                     {
@@ -2434,9 +2419,9 @@ namespace EFT_Payment
 
             if (this.type == 2) //串口 
             {
-                int ret1 = OpenSerial(new StringBuilder(COMName), this.bps); // 打开串口
+                int openResult = OpenSerial(new StringBuilder(COMName), this.bps); // 打开串口
 
-                if (ret1 != 0)
+                if (openResult != 0)
                 {
                     _log.Error(String.Format("打开串口号[{0} - {1}]失败", this.COMName, this.bps));
                     result.STATUS = "COM ERROR";
@@ -2449,15 +2434,15 @@ namespace EFT_Payment
                 _log.Info("payment_type=" + payment_type);
 
                 //获取密钥
-                int rr = GetKey(10);
-                if (rr == -2)
+                int keyResult = GetKey(10);
+                if (keyResult == -2)
                 {
                     result.RESP = "T6";
                     result.STATUS = "SN ERROR";
                     CloseSerial();
                     return;
                 }
-                else if (rr != 0)
+                else if (keyResult != 0)
                 {
                     result.RESP = "T5";
                     result.STATUS = "COM TEST TIMEOUT";
@@ -2540,11 +2525,10 @@ namespace EFT_Payment
                 }
                 else //COM串口方式
                 {
-                    StringBuilder strTrans = new StringBuilder(3 * 1024);
+                    StringBuilder strTrans = new StringBuilder(send);
                     StringBuilder strHeader = new StringBuilder(5);
                     StringBuilder strBuffer = new StringBuilder(10 * 1024);
 
-                    strTrans = new StringBuilder(send);
                     var ret = SendBuf(strTrans, send.Length, 5);
                     if (ret != 0)
                     {
@@ -2615,9 +2599,9 @@ namespace EFT_Payment
 
             if (this.type == 2) //串口 
             {
-                int ret1 = OpenSerial(new StringBuilder(COMName), this.bps); // 打开串口
+                int openResult = OpenSerial(new StringBuilder(COMName), this.bps); // 打开串口
 
-                if (ret1 != 0)
+                if (openResult != 0)
                 {
                     _log.Error(String.Format("打开串口号[{0} - {1}]失败", this.COMName, this.bps));
                     result.STATUS = "COM ERROR";
@@ -2630,15 +2614,15 @@ namespace EFT_Payment
                 _log.Info("payment_type=" + payment_type);
 
                 //获取密钥
-                int rr = GetKey(10);
-                if (rr == -2)
+                int keyResult = GetKey(10);
+                if (keyResult == -2)
                 {
                     result.RESP = "T6";
                     result.STATUS = "SN ERROR";
                     CloseSerial();
                     return;
                 }
-                else if (rr != 0)
+                else if (keyResult != 0)
                 {
                     result.RESP = "T5";
                     result.STATUS = "COM TEST TIMEOUT";
@@ -2733,11 +2717,10 @@ namespace EFT_Payment
                 }
                 else //COM串口方式
                 {
-                    StringBuilder strTrans = new StringBuilder(3 * 1024);
+                    StringBuilder strTrans = new StringBuilder(send);
                     StringBuilder strHeader = new StringBuilder(5);
                     StringBuilder strBuffer = new StringBuilder(10 * 1024);
 
-                    strTrans = new StringBuilder(send);
                     var ret = SendBuf(strTrans, send.Length, 5);
                     if (ret != 0)
                     {
@@ -2809,9 +2792,9 @@ namespace EFT_Payment
 
             if (this.type == 2) //串口 
             {
-                int ret1 = OpenSerial(new StringBuilder(COMName), this.bps); // 打开串口
+                int openResult = OpenSerial(new StringBuilder(COMName), this.bps); // 打开串口
 
-                if (ret1 != 0)
+                if (openResult != 0)
                 {
                     _log.Error(String.Format("打开串口号[{0} - {1}]失败", this.COMName, this.bps));
                     result.STATUS = "COM ERROR";
@@ -2824,15 +2807,15 @@ namespace EFT_Payment
                 _log.Info("payment_type=" + payment_type);
 
                 //获取密钥
-                int rr = GetKey(10);
-                if (rr == -2)
+                int keyResult = GetKey(10);
+                if (keyResult == -2)
                 {
                     result.RESP = "T6";
                     result.STATUS = "SN ERROR";
                     CloseSerial();
                     return;
                 }
-                else if (rr != 0)
+                else if (keyResult != 0)
                 {
                     result.RESP = "T5";
                     result.STATUS = "COM TEST TIMEOUT";
@@ -2925,11 +2908,10 @@ namespace EFT_Payment
                 }
                 else //COM串口方式
                 {
-                    StringBuilder strTrans = new StringBuilder(3 * 1024);
+                    StringBuilder strTrans = new StringBuilder(send);
                     StringBuilder strHeader = new StringBuilder(5);
                     StringBuilder strBuffer = new StringBuilder(10 * 1024);
 
-                    strTrans = new StringBuilder(send);
                     var ret = SendBuf(strTrans, send.Length, 5);
                     if (ret != 0)
                     {
@@ -2999,9 +2981,9 @@ namespace EFT_Payment
 
             if (this.type == 2) //串口 
             {
-                int ret1 = OpenSerial(new StringBuilder(COMName), this.bps); // 打开串口
+                int openResult = OpenSerial(new StringBuilder(COMName), this.bps); // 打开串口
 
-                if (ret1 != 0)
+                if (openResult != 0)
                 {
                     _log.Error(String.Format("打开串口号[{0} - {1}]失败", this.COMName, this.bps));
                     result.STATUS = "COM ERROR";
@@ -3014,15 +2996,15 @@ namespace EFT_Payment
                 _log.Info("payment_type=" + payment_type);
 
                 //获取密钥
-                int rr = GetKey(10);
-                if (rr == -2)
+                int keyResult = GetKey(10);
+                if (keyResult == -2)
                 {
                     result.RESP = "T6";
                     result.STATUS = "SN ERROR";
                     CloseSerial();
                     return;
                 }
-                else if (rr != 0)
+                else if (keyResult != 0)
                 {
                     result.RESP = "T5";
                     result.STATUS = "COM TEST TIMEOUT";
@@ -3106,11 +3088,10 @@ namespace EFT_Payment
                 }
                 else //COM串口方式
                 {
-                    StringBuilder strTrans = new StringBuilder(3 * 1024);
+                    StringBuilder strTrans = new StringBuilder(send);
                     StringBuilder strHeader = new StringBuilder(5);
                     StringBuilder strBuffer = new StringBuilder(10 * 1024);
 
-                    strTrans = new StringBuilder(send);
                     var ret = SendBuf(strTrans, send.Length, 5);
                     if (ret != 0)
                     {
